@@ -11,7 +11,7 @@ namespace MimicMod;
 /// Bridges settings/learning/encounters to Doppel bot mode + movement hints.
 /// Controls modes, goals, rendering — does NOT replace Doppel's own AI loop.
 /// </summary>
-internal sealed class MimicAI : IDisposable
+internal sealed partial class MimicAI : IDisposable
 {
     private readonly MelonLogger.Instance _log;
     private MimicSettings _settings = new();
@@ -62,17 +62,20 @@ internal sealed class MimicAI : IDisposable
         _bots.Clear();
         _runtime.Clear();
         _goalMarkers.Clear();
+        // Markers are destroyed explicitly here, because they served bots of the previous scene.
         for (int i = 0; i < _goalObjects.Count; i++)
         {
             try { if (_goalObjects[i] != null) UnityEngine.Object.Destroy(_goalObjects[i]); } catch { }
         }
         _goalObjects.Clear();
-
+        // Clearing the cache makes the next refresh resolve BotManager again.
         _managerType = null;
         _allProperty = null;
         _nextRefresh = 0f;
         _nextDecision = 0f;
         _nextLearningSampleAt = 0f;
+        // Bots may spawn some time after a load, so for 30 s refreshes retry every second instead
+        // of every 8 s.
         _sceneRefreshUntil = Time.time + 30f;
 
         _log.Msg($"Mimic detected level load/reload ('{sceneName ?? "unknown"}'); refreshing Doppel bots.");
@@ -87,11 +90,17 @@ internal sealed class MimicAI : IDisposable
 
         _selfAware = _settings.selfAwareEnabled;
         _coverEnabled = _settings.stalkingEnabled;
+        // NonHostile and Jumpscare modes never attack, whatever attacksEnabled says.
         _attacksEnabled = _settings.attacksEnabled &&
                           _settings.behaviorMode != MimicBehaviorMode.NonHostile &&
                           _settings.behaviorMode != MimicBehaviorMode.Jumpscare;
+        // Jumpscare mode always turns glitches on.
         _visualGlitches = _settings.visualGlitchesEnabled ||
                           _settings.behaviorMode == MimicBehaviorMode.Jumpscare;
+        _pathfindingEnabled = _settings.pathfindingEnabled;
+        _pathRefreshInterval = _settings.pathRefreshInterval;
+        _obstacleClearance = _settings.obstacleClearance;
+        _waypointReachDistance = _settings.waypointReachDistance;
     }
 
     public void SetEnabled(bool enabled)
@@ -99,6 +108,7 @@ internal sealed class MimicAI : IDisposable
         if (_enabled == enabled) return;
         _enabled = enabled;
 
+        // Enabling refreshes right away and delays the first decision by 0.5 s.
         if (!enabled)
         {
             RestoreBots();
@@ -111,32 +121,32 @@ internal sealed class MimicAI : IDisposable
             _nextDecision = Time.time + 0.5f;
         }
 
-        _log.Msg("Mimic AI " + (enabled ? "enabled." : "disabled.") + ".");
+        _log.Msg("Mimic AI " + (enabled ? "enabled." : "disabled."));
     }
 
     public void SetSelfAware(bool enabled)
     {
         _selfAware = enabled;
-        _log.Msg("Experimental self-aware behavior " + (enabled ? "enabled." : "disabled.") + ".");
+        _log.Msg("Experimental self-aware behavior " + (enabled ? "enabled." : "disabled."));
     }
 
     public void SetCoverEnabled(bool enabled)
     {
         _coverEnabled = enabled;
-        _log.Msg("Cover seeking and stalking " + (enabled ? "enabled." : "disabled.") + ".");
+        _log.Msg("Cover seeking and stalking " + (enabled ? "enabled." : "disabled."));
     }
 
     public void SetAttacksEnabled(bool enabled)
     {
         _attacksEnabled = enabled;
-        _log.Msg("Close-range attacks " + (enabled ? "enabled." : "disabled.") + ".");
+        _log.Msg("Close-range attacks " + (enabled ? "enabled." : "disabled."));
     }
 
     public void SetVisualGlitches(bool enabled)
     {
         _visualGlitches = enabled;
         if (!enabled) RestoreAllFlickers();
-        _log.Msg("Visual glitches " + (enabled ? "enabled." : "disabled.") + ".");
+        _log.Msg("Visual glitches " + (enabled ? "enabled." : "disabled."));
     }
 
     public void RefreshBots()
@@ -166,11 +176,15 @@ internal sealed class MimicAI : IDisposable
                 }
             }
             List<object>? stale = null;
+            // Stale keys are gathered first and removed after the loop, because removing from a
+            // Dictionary during foreach throws.
             // Keys are collected first and removed afterwards, because removing from a Dictionary
             // while enumerating its keys throws.
             foreach (object key in _runtime.Keys)
             {
                 bool found = false;
+                // Matches by reference or by Equals, so wrapper objects that compare equal keep
+                // their runtime state.
                 for (int i = 0; i < _bots.Count; i++)
                 {
                     // Both identity and Equals are checked so the lookup works whether or not the
@@ -203,10 +217,14 @@ internal sealed class MimicAI : IDisposable
     {
         // The search runs only while nothing has been found. Once the type and property are found,
         // the assembly scan is skipped.
+        // Lookups are cached only on success. Until Doppel is found, every refresh scans all
+        // loaded assemblies again.
         if (_managerType != null && _allProperty != null) return;
 
         foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
         {
+            // An assembly that throws during type lookup is skipped rather than aborting the
+            // search.
             try
             {
                 Type? t = asm.GetType(
@@ -228,6 +246,8 @@ internal sealed class MimicAI : IDisposable
 
         // Flicker restores run before the enabled check so that renderers hidden by a flicker come
         // back even while the AI is off.
+        // Flicker restores run even while disabled, so renderers hidden before disabling still
+        // reappear.
         UpdateFlickerRestores();
         if (!_enabled) return;
 
@@ -236,6 +256,7 @@ internal sealed class MimicAI : IDisposable
             // For up to 30 s after a scene load or enable, bots are polled every second because
             // the other mod may spawn them late. The first non-empty result ends the fast polling
             // and falls back to every 8 s.
+            // Fast retries end as soon as any bot is found.
             bool close = Time.time < _sceneRefreshUntil;
             _nextRefresh = Time.time + (close ? 1.0f : 8f);
             RefreshBots(false);
@@ -266,7 +287,9 @@ internal sealed class MimicAI : IDisposable
         int combatBots = 0;
         int coverAssigned = 0;
         int paused = 0;
+        int closeBots = 0;
 
+        // Iterates backwards so RemoveAt does not skip the next bot.
         for (int i = _bots.Count - 1; i >= 0; i--)
         {
             object? bot = _bots[i];
@@ -276,18 +299,34 @@ internal sealed class MimicAI : IDisposable
             Transform? botTransform = GetBotTransform(bot);
             if (botTransform == null)
             { SetModeIfDifferent(bot, "Brain"); continue; }
+            // Runs before this tick's decisions, so a goal set later in the same tick replaces the
+            // refreshed waypoint.
+            UpdatePathfinding(bot, botTransform, state);
 
             float distance = Vector3.Distance(botTransform.position, playerTransform.position);
             // "Looking" requires both a view cone and an unblocked ray, so a bot behind a wall is
             // never treated as watched.
-            bool playerLooking = IsPlayerLookingAt(playerTransform, botTransform.position, distance) &&
+            // Seen requires being within selfAwareDistance, within the look cone and unobstructed.
+            bool playerLooking = IsPlayerLookingAt(playerTransform, botTransform.position, distance, _settings.selfAwareDistance, _settings.selfAwareLookDot) &&
                                  HasLineOfSight(playerTransform.position, botTransform.position);
+            if (playerLooking) { state.LastKnownPlayerPosition = playerTransform.position; state.LastSeenPlayerAt = Time.time; state.HasLastKnownPlayerPosition = true; }
+            // Investigation runs before any behaviour-mode branch, so while self-aware it
+            // overrides every mode. It only happens within the memory window after a sighting and
+            // beyond attack range, and is rate-limited to at least 0.5 s.
+            if (_selfAware && !playerLooking && state.HasLastKnownPlayerPosition && Time.time - state.LastSeenPlayerAt <= _settings.selfAwareMemorySeconds && distance > AttackRange && Time.time >= state.NextInvestigationAt)
+            {
+                state.NextInvestigationAt = Time.time + Mathf.Max(0.5f, _settings.pathRefreshInterval);
+                if (TrySetGoal(bot, state.LastKnownPlayerPosition)) SetModeIfDifferent(bot, "Brain"); else SetModeIfDifferent(bot, "Follow");
+                continue;
+            }
 
             if (_encounters != null && distance < 20f && !state.EncounterRecorded)
             { _encounters.Record("encounter", "Mimic entered player proximity; distance=" + distance.ToString("F1")); state.EncounterRecorded = true; }
             // The gap between 20 and 25 prevents the encounter from being recorded repeatedly when
             // a bot hovers around the 20 m mark. A new encounter is recorded only after the bot
             // has left 25 m.
+            // Hysteresis: an encounter is recorded under 20 m and re-armed only beyond 25 m, so
+            // hovering near one threshold does not flood the log.
             if (distance > 25f) state.EncounterRecorded = false;
 
             if (_settings.behaviorMode == MimicBehaviorMode.Jumpscare)
@@ -295,6 +334,8 @@ internal sealed class MimicAI : IDisposable
                 if (distance <= 5f && playerLooking && Time.time >= _nextJumpscareAt)
                 {
                     // The jumpscare cooldown is shared by all bots, not tracked per bot.
+                    // One cooldown is shared by all bots, so only one jumpscare can fire per
+                    // cooldown.
                     _nextJumpscareAt = Time.time + _settings.jumpscareCooldown;
                     if (_visualGlitches) TryStartFlickerForBot(bot);
                     if (_encounters != null) _encounters.Record("jumpscare", "Close-range jumpscare trigger; recorded audio feature is disabled.");
@@ -327,8 +368,11 @@ internal sealed class MimicAI : IDisposable
                 continue;
             }
 
-            if (_settings.behaviorMode == MimicBehaviorMode.Adaptive)
+            if (_settings.behaviorMode == MimicBehaviorMode.AdaptiveStalker)
             {
+                // Line of sight is passed separately from seen, because seen also requires the
+                // player to be looking. Actions not handled below fall through to the shared
+                // logic.
                 MimicAction action = state.Behavior.Decide(_settings, learning, Time.time, distance,
                     playerLooking, HasLineOfSight(playerTransform.position, botTransform.position),
                     learning != null && learning.AverageSpeed() > 0.12f,
@@ -351,11 +395,14 @@ internal sealed class MimicAI : IDisposable
                     if (TrySetGoal(bot, playerTransform.position)) { SetModeIfDifferent(bot, "Brain"); continue; }
                     SetModeIfDifferent(bot, "Follow"); continue;
                 }
+                // When no cover is found or the goal cannot be written, TakeCover falls through to
+                // the generic logic.
                 if (action == MimicAction.TakeCover && _coverEnabled && TryFindCover(botTransform.position, playerTransform.position, out Vector3 adaptiveCover) && TrySetGoal(bot, adaptiveCover))
                 { state.LastGoal = adaptiveCover; state.HasGoal = true; SetModeIfDifferent(bot, "Brain"); continue; }
             }
 
             // Watched bots freeze only within 20 m, the same limit IsPlayerLookingAt uses.
+            // While observed within 20 m, a self-aware bot freezes and skips attacks and cover.
             if (_selfAware && playerLooking && distance < 20f)
             {
                 SetModeIfDifferent(bot, "Stand");
@@ -363,6 +410,10 @@ internal sealed class MimicAI : IDisposable
                 continue;
             }
 
+            // The attack state machine winds up by standing for AttackWindup (0.55 s), then uses
+            // Fists for 0.8 s. The cooldown starts at wind-up. Example: wind-up at t=10 gives
+            // Fists from 10.55 to 11.35, and with attackCooldown=1 the next wind-up may start at
+            // 11.35, when Fists ends.
             if (_attacksEnabled && distance <= AttackRange)
             {
                 // Wind-up phase: the bot stands still for AttackWindup seconds (0.55) before Fists
@@ -407,6 +458,8 @@ internal sealed class MimicAI : IDisposable
 
             // Runs only once the bot is out of range or attacks are off. It clears an expired
             // Fists window so the bot does not stay in Fists after leaving range.
+            // Runs once after Fists expires out of range, clearing the timer and returning the bot
+            // to Brain.
             if (state.AttackModeUntil > 0f && state.AttackModeUntil <= Time.time)
             {
                 state.AttackModeUntil = 0f;
@@ -422,6 +475,7 @@ internal sealed class MimicAI : IDisposable
             bool assignedCover = false;
             // Cover is retried every 2.8 to 4.8 s per bot. The random interval keeps bots from all
             // re-routing on the same tick.
+            // A random interval keeps bots from searching for cover on the same tick.
             if (_coverEnabled && Time.time >= state.NextCoverAt)
             {
                 state.NextCoverAt = Time.time + UnityEngine.Random.Range(2.8f, 4.8f);
@@ -442,18 +496,23 @@ internal sealed class MimicAI : IDisposable
                 // With 9 slots, cycle 0 is Wander and cycle 5 is Follow, so each bot spends two of
                 // every nine decision ticks off Brain. Adding the bot index staggers bots so they
                 // do not all switch on the same tick.
+                // Staggers the idle modes. Each bot spends one tick in nine on Wander, one on
+                // Follow and the rest on Brain, offset by its index so bots differ. At 0.35 s per
+                // tick a full cycle takes about 3.15 s.
                 int cycle = (_decision + i) % 9;
                 string modeName = _coverEnabled
                     ? (cycle == 5 ? "Follow" : (cycle == 0 ? "Wander" : "Brain"))
                     : "Brain";
                 SetModeIfDifferent(bot, modeName);
-                combatBots++;
+                closeBots++;
             }
         }
 
         // Advanced after every decision tick so the mode cycle above keeps rotating. The 0.35 s
         // decision interval means a full 9-step cycle takes about 3.15 s.
         _decision++;
+        // Only the highest-priority summary is logged, and it repeats every decision tick while it
+        // stays true.
         if (combatBots > 0) _log.Msg($"Mimic: close-range Doppel combat active for {combatBots} bot(s).");
         else if (coverAssigned > 0) _log.Msg($"Mimic: assigned physics-tested cover goal to {coverAssigned} bot(s).");
         else if (paused > 0) _log.Msg("Mimic self-aware behavior: pausing while observed.");
@@ -469,6 +528,9 @@ internal sealed class MimicAI : IDisposable
     /// <summary>
     /// Physics-validated cover: floor sample near the player, a blocked ray to the
     /// player's eyes, and free space for the bot to stand in.
+    /// Samples 20 points (4 radii × 5 lateral offsets) on the far side of the player from the bot.
+    /// A point counts as cover only if ground lies below it, a ray toward the player is blocked,
+    /// and a small sphere above it is empty. The lowest score wins.
     /// </summary>
     private bool TryFindCover(Vector3 botPosition, Vector3 playerPosition, out Vector3 result)
     {
@@ -477,6 +539,8 @@ internal sealed class MimicAI : IDisposable
         toPlayer.y = 0f;
         // If the bot stands almost on the player, any fixed direction is used so that Normalize
         // does not act on a near-zero vector.
+        // When the bot stands on the player, the direction falls back to a fixed one instead of
+        // normalizing a near-zero vector.
         if (toPlayer.sqrMagnitude < 0.1f) toPlayer = Vector3.back;
         toPlayer.Normalize();
         Vector3 side = Vector3.Cross(Vector3.up, toPlayer).normalized;
@@ -493,6 +557,8 @@ internal sealed class MimicAI : IDisposable
             for (int l = 0; l < lateral.Length; l++)
             {
                 Vector3 candidate = playerPosition + toPlayer * distances[d] + side * lateral[l];
+                // The ground probe starts 2.2 m above the candidate and reaches 5 m down, so floors up
+                // to 2.8 m below the sampled height are found.
 
                 if (Physics.Raycast(candidate + Vector3.up * 2.2f, Vector3.down,
                         out RaycastHit floor, 5f, ~0, QueryTriggerInteraction.Ignore))
@@ -508,6 +574,8 @@ internal sealed class MimicAI : IDisposable
 
                     // A candidate is kept only if something blocks the ray from about chest height
                     // to the player's head.
+                    // A hit on the way to the player means the candidate is hidden. An unobstructed ray
+                    // rejects it.
                     if (!Physics.Raycast(blockerOrigin, toEye / eyeDist, out RaycastHit hit, eyeDist,
                             ~0, QueryTriggerInteraction.Ignore))
                         continue;
@@ -520,6 +588,9 @@ internal sealed class MimicAI : IDisposable
                     // Nearness to the bot counts four times as much as nearness to the player. For
                     // example, 3 m from the bot and 4 m from the player scores 3 + 1 = 4. Spots
                     // within 1 m of the bot are skipped so the goal always causes movement.
+                    // Distance from the bot dominates, and distance from the player adds a quarter weight
+                    // as a tie-breaker. Points within 1 m of the bot are rejected so the bot actually
+                    // moves.
                     float score = Vector3.Distance(botPosition, candidate) +
                                   Vector3.Distance(playerPosition, candidate) * 0.25f;
                     if (score < best && Vector3.Distance(botPosition, candidate) > 1.0f)
@@ -538,23 +609,17 @@ internal sealed class MimicAI : IDisposable
     {
         Vector3 delta = to - from;
         float distance = delta.magnitude;
+        // Points closer than 0.1 m count as visible without a raycast.
         if (distance < 0.1f) return true;
         return !Physics.Raycast(from, delta / distance, out _, distance, ~0,
             QueryTriggerInteraction.Ignore);
     }
 
-    private static bool IsPlayerLookingAt(Transform player, Vector3 target, float distance)
-    {
-        // Bots beyond 20 m are never counted as watched.
-        if (distance > 20f) return false;
-        Vector3 toBot = (target + Vector3.up * 0.8f) - player.position;
-        if (toBot.sqrMagnitude < 0.001f) return true;
-        // A dot product above 0.84 is roughly a 33° half-angle cone around the camera's forward
-        // direction. The 0.8 m lift aims at the bot's body rather than its feet.
-        return Vector3.Dot(player.forward, toBot.normalized) > 0.84f;
-    }
-
-    private bool TrySetGoal(object bot, Vector3 goal)
+    /// <summary>
+    /// Tries a "goal" field first, then a writable property. Only Vector3, Transform and GameObject
+    /// types can be written.
+    /// </summary>
+    private bool TrySetGoalRaw(object bot, Vector3 goal)
     {
         try
         {
@@ -585,6 +650,7 @@ internal sealed class MimicAI : IDisposable
 
         // The warning is logged only once, whether the member is missing or assignment threw, so
         // failing goals do not spam the log every tick.
+        // Warns once. The flag is shared with the exception path above.
         if (!_coverWarningLogged)
         {
             _log.Warning("This Doppel build does not expose a writable compatible 'goal' member. " +
@@ -602,6 +668,7 @@ internal sealed class MimicAI : IDisposable
         {
             // One marker is created per bot and moved on later calls. Markers are also listed in
             // _goalObjects so scene loads and Dispose can destroy them.
+            // Keeps one reused marker per bot and recreates it if Unity has destroyed it.
             if (!_goalMarkers.TryGetValue(bot, out GameObject? marker) || marker == null)
             {
                 marker = new GameObject("MimicMod_CoverGoal");
@@ -628,6 +695,8 @@ internal sealed class MimicAI : IDisposable
             Type type = bot.GetType();
             // Members are tried in this order. A member that is not itself a Transform is searched
             // for a nested "transform".
+            // Looks up members in this order, and also tries each member's own "transform", so
+            // rig-like objects that are not Components still resolve.
             foreach (string name in new[] { "rig", "transform", "gameObject" })
             {
                 object? member = ReadMember(type, bot, name);
@@ -649,6 +718,7 @@ internal sealed class MimicAI : IDisposable
         FieldInfo? field = type.GetField(name, Flags);
         if (field != null) return field.GetValue(instance);
         PropertyInfo? property = type.GetProperty(name, Flags);
+        // Indexers are skipped because they need arguments.
         if (property != null && property.GetIndexParameters().Length == 0)
             return property.GetValue(instance, null);
         return null;
@@ -673,12 +743,17 @@ internal sealed class MimicAI : IDisposable
             ParameterInfo[] parameters = method.GetParameters();
             // Only a single enum parameter is supported. Mode names are parsed case-insensitively
             // against that enum, and an unknown name throws and returns false.
+            // Parsing ignores case. A name missing from the enum throws and returns false, which
+            // lets callers chain fallback modes.
             if (parameters.Length != 1 || !parameters[0].ParameterType.IsEnum) return false;
 
             object target = Enum.Parse(parameters[0].ParameterType, modeName, true);
             object? current = ReadMember(type, bot, "mode");
             // SetMode is skipped when the bot is already in the target mode, so a mode is not
             // restarted on every tick.
+            // SetMode is skipped when the bot is already in the requested mode, so repeated
+            // decision ticks do not re-invoke it. A bot without a readable "mode" member gets
+            // SetMode on every call.
             if (current != null && current.Equals(target)) return true;
 
             method.Invoke(bot, new[] { target });
@@ -687,6 +762,9 @@ internal sealed class MimicAI : IDisposable
         catch { return false; }
     }
 
+    /// <summary>
+    /// Uses the first of these mode names that the bot's enum accepts.
+    /// </summary>
     private bool TrySetRushMode(object bot)
     {
         // Keep this fallback list defensively API-shaped; not every Doppel build exposes all modes.
@@ -703,11 +781,15 @@ internal sealed class MimicAI : IDisposable
         var state = GetRuntime(bot!);
         // The previous flicker must have ended first. Starting again would overwrite the saved
         // renderer states with the already-hidden ones.
+        // A flicker in progress must not be restarted. The renderers are hidden then, so
+        // re-recording their state would save false and they would never come back.
         if (state.RestoreVisualAt > Time.time) return;
         state.FlickerRenderers = renderers;
         state.RendererStates = new bool[renderers.Length];
         // Each renderer's prior enabled state is saved so a restore does not enable renderers that
         // were already off.
+        // Records each renderer's previous enabled flag so that only renderers that were visible
+        // are re-enabled afterwards.
         for (int i = 0; i < renderers.Length; i++) { state.RendererStates[i] = renderers[i] != null && renderers[i].enabled; if (renderers[i] != null) renderers[i].enabled = false; }
         state.RestoreVisualAt = Time.time + UnityEngine.Random.Range(0.08f, 0.16f);
     }
@@ -715,6 +797,8 @@ internal sealed class MimicAI : IDisposable
     private void TryStartRandomFlicker()
     {
         if (_bots.Count == 0) return;
+        // Makes at most Count random picks, skipping bots without a transform. The first bot that
+        // has a transform ends the attempt, even if it has no renderers or is already flickering.
         for (int tries = 0; tries < _bots.Count; tries++)
         {
             object? bot = _bots[UnityEngine.Random.Range(0, _bots.Count)];
@@ -747,6 +831,7 @@ internal sealed class MimicAI : IDisposable
     {
         // Renderers destroyed in the meantime are skipped. The state is cleared even so, which
         // ends the flicker.
+        // Restores the saved flags rather than enabling every renderer.
         if (state.FlickerRenderers != null && state.RendererStates != null)
             for (int i = 0; i < state.FlickerRenderers.Length && i < state.RendererStates.Length; i++)
                 if (state.FlickerRenderers[i] != null) state.FlickerRenderers[i].enabled = state.RendererStates[i];
@@ -758,6 +843,9 @@ internal sealed class MimicAI : IDisposable
         foreach (BotRuntime state in _runtime.Values) RestoreFlicker(state);
     }
 
+    /// <summary>
+    /// Parks every bot in Stand when the AI is disabled or disposed.
+    /// </summary>
     private void RestoreBots()
     {
         RestoreAllFlickers();
@@ -772,6 +860,7 @@ internal sealed class MimicAI : IDisposable
     public void Dispose()
     {
         // Dispose can be called more than once; only the first call does any work.
+        // Repeated Dispose calls do nothing.
         if (_disposed) return;
         _disposed = true;
         RestoreBots();
@@ -782,22 +871,5 @@ internal sealed class MimicAI : IDisposable
         _goalMarkers.Clear();
         _runtime.Clear();
         _log.Msg("Mimic AI disposed.");
-    }
-
-    private sealed class BotRuntime
-    {
-        public float NextAttackAt;
-        public float AttackModeUntil;
-        public float AttackWindupUntil;
-        public bool AttackPending;
-        public float NextCoverAt;
-        public Vector3 LastGoal;
-        public bool HasGoal;
-        public bool EncounterRecorded;
-        public float NextRushRecordAt;
-        public float RestoreVisualAt;
-        public Renderer[]? FlickerRenderers;
-        public bool[]? RendererStates;
-        public readonly MimicBehavior Behavior = new();
     }
 }

@@ -5,22 +5,32 @@ using MelonLoader;
 
 namespace MimicMod
 {
+    /// <summary>
+    /// Owns the JSON files under Userdata/Mimic. Defaults exist from construction, so callers have
+    /// usable values before Load.
+    /// </summary>
     internal sealed class MimicDataManager
     {
         private readonly MelonLogger.Instance _log;
-        private readonly JsonSerializerOptions _options = new JsonSerializerOptions { WriteIndented = true, IncludeFields = true };
         public MimicSettings Settings { get; private set; }
         public MimicLearning Learning { get; private set; }
         public MimicEncounters Encounters { get; private set; }
         public string DirectoryPath { get; private set; }
+        /// <summary>
+        /// IncludeFields is required because the data classes use public fields, which
+        /// System.Text.Json skips by default.
+        /// </summary>
+        private readonly JsonSerializerOptions _options = new JsonSerializerOptions { WriteIndented = true, IncludeFields = true };
 
         public MimicDataManager(MelonLogger.Instance logger, string rootDirectory = null)
         {
             _log = logger;
             // With no root given, files live under <current directory>/Userdata/Mimic.
-            var root = string.IsNullOrWhiteSpace(rootDirectory) ? Environment.CurrentDirectory : rootDirectory;
+            string root = string.IsNullOrWhiteSpace(rootDirectory) ? Environment.CurrentDirectory : rootDirectory;
             DirectoryPath = Path.Combine(root, "Userdata", "Mimic");
-            Settings = new MimicSettings(); Learning = new MimicLearning(); Encounters = new MimicEncounters();
+            Settings = new MimicSettings();
+            Learning = new MimicLearning();
+            Encounters = new MimicEncounters();
         }
 
         /// <summary>
@@ -29,6 +39,9 @@ namespace MimicMod
         /// </summary>
         public void Load()
         {
+            // Loads each file, falls back to defaults on a missing, null or corrupt file, then
+            // saves straight away. Invalid or missing fields are rewritten with clamped or default
+            // values.
             Directory.CreateDirectory(DirectoryPath);
             Settings = LoadFile("MimicSettings.json", Settings);
             Learning = LoadFile("MimicLearning.json", Learning);
@@ -46,13 +59,15 @@ namespace MimicMod
             SaveFile("MimicSettings.json", Settings);
             SaveFile("MimicLearning.json", Learning);
             SaveFile("MimicEncounters.json", Encounters);
+            // Summary snapshot written beside the full files. It is derived from them and is never
+            // read back here.
             // The brain file is a summary derived on every save. Load never reads it back.
             SaveBrain(JsonSerializer.Serialize(new
             {
                 version = 1,
-                behaviorMode = Settings.behaviorMode.ToString(),
+                mode = Settings.behaviorMode.ToString(),
                 enabled = Settings.enabled,
-                learningEnabled = Settings.learningEnabled,
+                learning = Settings.learningEnabled,
                 sessions = Learning.sessions,
                 averageSpeed = Learning.AverageSpeed(),
                 averagePause = Learning.AveragePause(),
@@ -64,31 +79,53 @@ namespace MimicMod
         /// <summary>
         /// A null json writes "{}". Failures are logged, never thrown.
         /// </summary>
-        public void SaveBrain(string json) { try { WriteAtomically(Path.Combine(DirectoryPath, "MimicBrain.json"), json ?? "{}"); } catch (Exception ex) { _log.Error("Could not save MimicBrain.json: " + ex.Message); } }
+        public void SaveBrain(string json)
+        {
+            try
+            {
+                WriteAtomically(Path.Combine(DirectoryPath, "MimicBrain.json"), json ?? "{}");
+            }
+            catch (Exception ex)
+            {
+                _log.Error("Could not save MimicBrain.json: " + ex.Message);
+            }
+        }
 
+        /// <summary>
+        /// A missing file, a JSON null or a parse error all return fallback, so Load never throws
+        /// for bad content.
+        /// </summary>
         private T LoadFile<T>(string name, T fallback) where T : class
         {
             string path = Path.Combine(DirectoryPath, name);
             if (!File.Exists(path)) return fallback;
             try
             {
-                var loaded = JsonSerializer.Deserialize<T>(File.ReadAllText(path), _options);
-                return loaded ?? fallback;
+                return JsonSerializer.Deserialize<T>(File.ReadAllText(path), _options) ?? fallback;
             }
-            catch (Exception ex) { _log.Warning("Could not load " + name + ": " + ex.Message + ". Keeping defaults."); return fallback; }
+            catch (Exception ex)
+            {
+                _log.Warning("Could not load " + name + ": " + ex.Message + ". Keeping defaults.");
+                return fallback;
+            }
         }
 
         private void SaveFile<T>(string name, T value)
         {
             try
             {
-                var json = JsonSerializer.Serialize(value, _options);
+                string json = JsonSerializer.Serialize(value, _options);
                 WriteAtomically(Path.Combine(DirectoryPath, name), json);
             }
-            catch (Exception ex) { _log.Error("Could not save " + name + ": " + ex.Message); }
+            catch (Exception ex)
+            {
+                _log.Error("Could not save " + name + ": " + ex.Message);
+            }
         }
 
         /// <summary>
+        /// Writes to a .tmp file first so an interrupted write leaves the old file in place.
+        /// File.Replace keeps the previous version as .bak.
         /// Writing to .tmp first leaves the existing file intact if the write fails. File.Replace
         /// keeps the previous contents as .bak. If Replace throws, the copy fallback overwrites in
         /// place with no backup.
@@ -96,14 +133,17 @@ namespace MimicMod
         private static void WriteAtomically(string path, string content)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            var temp = path + ".tmp";
-            File.WriteAllText(temp, content);
+            string temporaryPath = path + ".tmp";
+            File.WriteAllText(temporaryPath, content);
             if (File.Exists(path))
             {
-                var backup = path + ".bak";
-                try { File.Replace(temp, path, backup, true); } catch { File.Copy(temp, path, true); File.Delete(temp); }
+                string backup = path + ".bak";
+                // If Replace fails, the file is overwritten directly. That path leaves no .bak and
+                // is not atomic.
+                try { File.Replace(temporaryPath, path, backup, true); }
+                catch { File.Copy(temporaryPath, path, true); File.Delete(temporaryPath); }
             }
-            else File.Move(temp, path);
+            else File.Move(temporaryPath, path);
         }
     }
 }

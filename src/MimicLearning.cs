@@ -26,6 +26,8 @@ namespace MimicMod
         /// <summary>
         /// The non-serialized state is reset so the next Observe starts a fresh baseline rather
         /// than diffing against the last session.
+        /// Starts a new session. Clearing _initialized makes the next Observe record only a
+        /// baseline, so the time between sessions is never counted as a gap.
         /// </summary>
         public void BeginSession()
         {
@@ -51,6 +53,8 @@ namespace MimicMod
 
             // The gap is clamped to 0..5 s, so a long stall (alt-tab, loading) counts as at most 5
             // s and a clock that went backwards counts as zero.
+            // A stall counts as at most 5 s. Samples under 1 ms are skipped without moving
+            // _lastSampleAt, so the next call measures from the older sample.
             var delta = Mathf.Clamp(now - _lastSampleAt, 0f, 5f);
             // Two samples in the same instant would divide by near zero below, so they are skipped
             // without updating the stored state.
@@ -69,6 +73,8 @@ namespace MimicMod
             {
                 // _lastMovingAt is refreshed on every moving sample, so this length runs from the
                 // last moving sample and is not the full walk length.
+                // _lastMovingAt is refreshed on every moving sample. A pause is therefore the time
+                // since the last moving sample, not since movement began.
                 Add(pauses, Mathf.Max(0f, now - _lastMovingAt));
                 Add(observations, "pause:" + (now - _lastMovingAt).ToString("F2"));
             }
@@ -89,6 +95,8 @@ namespace MimicMod
                 // A movement at more than about 96 degrees from the facing direction (dot below
                 // -0.1) counts as backing up or strafing away, and is recorded with this sample's
                 // turn angle.
+                // Counts as a direction change only when moving backward relative to facing (dot below
+                // -0.1). The value stored is the turn angle.
                 if (dot < -0.1f) Add(directionChanges, turn);
             }
 
@@ -108,6 +116,8 @@ namespace MimicMod
         /// <summary>
         /// Each list keeps a rolling window: once it goes past max, the oldest entry is dropped, so
         /// the saved file stays bounded.
+        /// Rolling window: the oldest entry is dropped once the count exceeds max, e.g. the 81st
+        /// float evicts the first.
         /// </summary>
         private static void Add(List<float> list, float value, int max = 80)
         {
@@ -129,41 +139,5 @@ namespace MimicMod
             foreach (var value in list) total += value;
             return total / list.Count;
         }
-    }
-
-    [Serializable]
-    public sealed class MimicSettings
-    {
-        public int version = 1;
-        public MimicBehaviorMode behaviorMode = MimicBehaviorMode.AdaptiveStalker;
-        public bool enabled;
-        public bool stalkingEnabled = true;
-        public bool attacksEnabled = true;
-        public bool visualGlitchesEnabled;
-        public bool ttsEnabled;
-        public bool learningEnabled = true;
-        public bool selfAwareEnabled;
-        public float ttsPitch = 0.75f;
-        public float ttsFrequency = 0.4f;
-        public float stalkDistance = 7f;
-        public float rushChance = 0.22f;
-        public float attackCooldown = 4f;
-        public float jumpscareCooldown = 30f;
-
-        /// <summary>
-        /// These ranges match the menu step limits in Mod; values loaded from a file pass through
-        /// here before use.
-        /// </summary>
-        public void ClampValues()
-        {
-            ttsPitch = Clamp(ttsPitch, 0.5f, 1.5f);
-            ttsFrequency = Clamp(ttsFrequency, 0f, 1f);
-            stalkDistance = Clamp(stalkDistance, 2f, 25f);
-            rushChance = Clamp(rushChance, 0f, 1f);
-            attackCooldown = Clamp(attackCooldown, 0.5f, 60f);
-            jumpscareCooldown = Clamp(jumpscareCooldown, 1f, 300f);
-        }
-
-        private static float Clamp(float v, float min, float max) => v < min ? min : (v > max ? max : v);
     }
 }

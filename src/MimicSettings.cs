@@ -13,10 +13,13 @@ namespace MimicMod
         public bool stalkingEnabled = true;
         public bool attacksEnabled = true;
         /// <summary>
-        /// Defaults to the first enum value, NonHostile.
+        /// Defaults to the first enum value, AdaptiveStalker.
         /// </summary>
         public MimicBehaviorMode behaviorMode;
         public bool learningEnabled = true;
+        public bool ttsEnabled;
+        public float ttsPitch = 0.75f;
+        public float ttsFrequency = 0.4f;
         public bool visualGlitchesEnabled = false;
         public bool selfAwareEnabled = false;
         public float selfAwareMemorySeconds = 7f;
@@ -34,9 +37,13 @@ namespace MimicMod
         /// <summary>
         /// Forces each tunable into its range, e.g. a rushChance of 1.5 becomes 1 and a
         /// stalkDistance of 0 becomes 2.
+        /// These ranges match the menu step limits in Mod; values loaded from a file pass through
+        /// here before use.
         /// </summary>
         public void ClampValues()
         {
+            ttsPitch = Clamp(ttsPitch, 0.5f, 1.5f);
+            ttsFrequency = Clamp(ttsFrequency, 0f, 1f);
             stalkDistance = Clamp(stalkDistance, 2f, 25f);
             rushChance = Clamp(rushChance, 0f, 1f);
             attackCooldown = Clamp(attackCooldown, .5f, 60f);

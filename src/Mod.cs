@@ -3,6 +3,8 @@ using BoneLib.BoneMenu;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(MimicMod.Mod), "Mimic", "0.5.0", "Mimic Mod")]
+
 namespace MimicMod
 {
     public sealed class Mod : MelonMod
