@@ -287,7 +287,6 @@ internal sealed partial class MimicAI : IDisposable
         int combatBots = 0;
         int coverAssigned = 0;
         int paused = 0;
-        int closeBots = 0;
 
         // Iterates backwards so RemoveAt does not skip the next bot.
         for (int i = _bots.Count - 1; i >= 0; i--)
@@ -504,7 +503,6 @@ internal sealed partial class MimicAI : IDisposable
                     ? (cycle == 5 ? "Follow" : (cycle == 0 ? "Wander" : "Brain"))
                     : "Brain";
                 SetModeIfDifferent(bot, modeName);
-                closeBots++;
             }
         }
 
