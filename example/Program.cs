@@ -73,7 +73,8 @@ namespace MimicExample
             for (int i = 0; i < BotManager.All.Count; i++)
             {
                 var bot = BotManager.All[i];
-                Console.WriteLine("Bot " + i + ": position " + bot.transform.position + ", mode " + bot.mode + ", goal " + bot.goal);
+                Console.WriteLine("Bot " + i + ": position " + bot.transform.position + ", mode " + bot.mode + ", goal " + bot.goal
+                    + ", visible " + bot.GetComponentsInChildren<Renderer>(true).All(r => r.enabled).ToString().ToLowerInvariant());
             }
         }
 
