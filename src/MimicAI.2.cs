@@ -400,9 +400,9 @@ internal sealed partial class MimicAI : IDisposable
                 { state.LastGoal = adaptiveCover; state.HasGoal = true; SetModeIfDifferent(bot, "Brain"); continue; }
             }
 
-            // Watched bots freeze only within 20 m, the same limit IsPlayerLookingAt uses.
-            // While observed within 20 m, a self-aware bot freezes and skips attacks and cover.
-            if (_selfAware && playerLooking && distance < 20f)
+            // Watched bots freeze only within selfAwareDistance, the same limit IsPlayerLookingAt uses.
+            // While observed within selfAwareDistance, a self-aware bot freezes and skips attacks and cover.
+            if (_selfAware && playerLooking && distance < _settings.selfAwareDistance)
             {
                 SetModeIfDifferent(bot, "Stand");
                 paused++;

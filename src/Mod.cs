@@ -102,8 +102,6 @@ namespace MimicMod
         private void BuildVoicePage(Page root)
         {
             var voice = root.CreatePage("Voice & TTS", Color.cyan);
-            // Only this toggle calls ConfigureTTS; the pitch and frequency buttons update settings
-            // but do not reconfigure the voice.
             voice.CreateBool("Windows TTS Enabled", Color.cyan, _data.Settings.ttsEnabled, v => { _data.Settings.ttsEnabled = v; ConfigureTTS(); Save(); });
             voice.CreateFunction("List Installed Windows Speech Voices", Color.white, ListTTSVoices);
             voice.CreateFunction("Lower Voice Pitch", Color.magenta, () => ChangeFloat("TTS pitch", -.05f, .5f, 1.5f, v => _data.Settings.ttsPitch = v, () => _data.Settings.ttsPitch));
@@ -147,6 +145,7 @@ namespace MimicMod
             setter(value);
             _data.Settings.ClampValues();
             ApplySettingsToAI();
+            ConfigureTTS();
             Save();
             LoggerInstance.Msg("Mimic " + label + " set to " + (percent ? (value * 100f).ToString("F0") + "%" : value.ToString("F2")) + ".");
         }

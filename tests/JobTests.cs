@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BoneLib.BoneMenu;
 using ThirdEyeBonelabMod.Bots;
 using UnityEngine;
@@ -173,11 +174,15 @@ namespace MimicMod.Tests
         public void SelfAware_FreezesWhileWatchedThenInvestigatesWhereThePlayerWasSeen()
         {
             using var s = new Session();
-            var bot = s.Start(new Vector3(0f, 0f, 10f))[0];
+            Directory.CreateDirectory(Path.GetDirectoryName(s.DataFile("x")));
+            File.WriteAllText(s.DataFile("MimicSettings.json"), "{\"selfAwareDistance\": 30}");
+            var bots = s.Start(new Vector3(0f, 0f, 10f), new Vector3(3f, 0f, 25f));
+            var bot = bots[0];
             s.Host.Set("Mimic > Behavior Tuning > Experimental > Self-Aware Mode", "true");
             s.Host.Set(Enabled, "true");
             s.Host.Frames(10);
             Assert.Equal(BotMode.Stand, bot.mode);
+            Assert.Equal(BotMode.Stand, bots[1].mode);
 
             var lastSeen = s.Host.Player.position;
             s.Host.Player.position = new Vector3(3f, 1.6f, 0f);
@@ -289,6 +294,8 @@ namespace MimicMod.Tests
             Assert.Equal(1.5f, s.Setting("ttsPitch"));
             s.Press("Mimic > Voice & TTS > Lower Voice Pitch", 30);
             Assert.Equal(.5f, s.Setting("ttsPitch"));
+            var voice = (MimicTTS)typeof(Mod).GetField("_tts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s.Host.Mod);
+            Assert.Equal(.5f, voice.Pitch);
             s.Press("Mimic > Voice & TTS > Raise Voice Frequency", 30);
             Assert.Equal(1f, s.Setting("ttsFrequency"));
         }
