@@ -69,12 +69,10 @@ namespace MimicMod
             Add(movementGaps, delta);
             if (isMoving) Add(walkingBursts, speed);
 
-            if (_wasMoving && !isMoving)
+            if (isMoving && !_wasMoving)
             {
-                // _lastMovingAt is refreshed on every moving sample, so this length runs from the
-                // last moving sample and is not the full walk length.
-                // _lastMovingAt is refreshed on every moving sample. A pause is therefore the time
-                // since the last moving sample, not since movement began.
+                // A pause is recorded when movement resumes. _lastMovingAt still holds the last
+                // moving sample, so its length is the whole stop.
                 Add(pauses, Mathf.Max(0f, now - _lastMovingAt));
                 Add(observations, "pause:" + (now - _lastMovingAt).ToString("F2"));
             }

@@ -78,16 +78,17 @@ namespace MimicMod.Tests
             learning.Observe(new Vector3(52f, 0f, 0f), ahead, 102f);
             learning.Observe(new Vector3(52f, 0f, 0f), ahead, 105f);
             Assert.Single(learning.walkingBursts);
-            Assert.Equal(3f, learning.pauses.Single(), 3);
 
             learning.Observe(new Vector3(52f, 0f, 0f), Direction(11f), 106f);
             Assert.Empty(learning.turns);
             learning.Observe(new Vector3(52f, 0f, 0f), Direction(24f), 107f);
             Assert.Equal(13f, learning.turns.Single(), 2);
+            learning.Observe(new Vector3(54f, 0f, 0f), Direction(24f), 108f);
+            Assert.Equal(6f, learning.pauses.Last(), 3);
 
             learning.BeginSession();
             learning.Observe(new Vector3(), ahead, 500f);
-            Assert.Equal(6, learning.movementGaps.Count);
+            Assert.Equal(7, learning.movementGaps.Count);
         }
 
         [Fact]
