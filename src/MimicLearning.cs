@@ -75,10 +75,6 @@ namespace MimicMod
                 // moving sample, so its length is the whole stop.
                 Add(pauses, Mathf.Max(0f, now - _lastMovingAt));
                 Add(observations, "pause:" + (now - _lastMovingAt).ToString("F2"));
-            }
-
-            if (isMoving && !_wasMoving)
-            {
                 _lastMovingAt = now;
                 Add(observations, "move-start:" + now.ToString("F2"));
             }
