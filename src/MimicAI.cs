@@ -257,8 +257,8 @@ internal sealed partial class MimicAI : IDisposable
             // the other mod may spawn them late. The first non-empty result ends the fast polling
             // and falls back to every 8 s.
             // Fast retries end as soon as any bot is found.
-            bool close = Time.time < _sceneRefreshUntil;
-            _nextRefresh = Time.time + (close ? 1.0f : 8f);
+            bool fastPolling = Time.time < _sceneRefreshUntil;
+            _nextRefresh = Time.time + (fastPolling ? 1.0f : 8f);
             RefreshBots(false);
             if (_bots.Count > 0) { _sceneRefreshUntil = 0f; _nextRefresh = Time.time + 8f; }
         }
@@ -526,22 +526,22 @@ internal sealed partial class MimicAI : IDisposable
     /// <summary>
     /// Physics-validated cover: floor sample near the player, a blocked ray to the
     /// player's eyes, and free space for the bot to stand in.
-    /// Samples 20 points (4 radii × 5 lateral offsets) on the far side of the player from the bot.
+    /// Samples 20 points (4 radii × 5 lateral offsets) on the bot's side of the player.
     /// A point counts as cover only if ground lies below it, a ray toward the player is blocked,
     /// and a small sphere above it is empty. The lowest score wins.
     /// </summary>
     private bool TryFindCover(Vector3 botPosition, Vector3 playerPosition, out Vector3 result)
     {
         result = botPosition;
-        Vector3 toPlayer = botPosition - playerPosition;
-        toPlayer.y = 0f;
+        Vector3 fromPlayer = botPosition - playerPosition;
+        fromPlayer.y = 0f;
         // If the bot stands almost on the player, any fixed direction is used so that Normalize
         // does not act on a near-zero vector.
         // When the bot stands on the player, the direction falls back to a fixed one instead of
         // normalizing a near-zero vector.
-        if (toPlayer.sqrMagnitude < 0.1f) toPlayer = Vector3.back;
-        toPlayer.Normalize();
-        Vector3 side = Vector3.Cross(Vector3.up, toPlayer).normalized;
+        if (fromPlayer.sqrMagnitude < 0.1f) fromPlayer = Vector3.back;
+        fromPlayer.Normalize();
+        Vector3 side = Vector3.Cross(Vector3.up, fromPlayer).normalized;
 
         // 4 distances × 5 lateral offsets gives 20 candidate spots behind the player-to-bot line,
         // searched from the player outward.
@@ -554,7 +554,7 @@ internal sealed partial class MimicAI : IDisposable
         {
             for (int l = 0; l < lateral.Length; l++)
             {
-                Vector3 candidate = playerPosition + toPlayer * distances[d] + side * lateral[l];
+                Vector3 candidate = playerPosition + fromPlayer * distances[d] + side * lateral[l];
                 // The ground probe starts 2.2 m above the candidate and reaches 5 m down, so floors up
                 // to 2.8 m below the sampled height are found.
 
