@@ -45,7 +45,7 @@ internal sealed partial class MimicAI : IDisposable
         BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic |
         BindingFlags.Static;
 
-    private const float AttackRange = 2.15f;
+    internal const float AttackRange = 2.15f;
     private const float AttackWindup = 0.55f;
     private const float CoverRadius = 5.5f;
 

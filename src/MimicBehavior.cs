@@ -68,7 +68,7 @@ namespace MimicMod
 
             _nextDecisionAt = now + UnityEngine.Random.Range(0.65f, 1.8f);
 
-            if (settings.attacksEnabled && canAttack && distanceToPlayer < 2.15f &&
+            if (settings.attacksEnabled && canAttack && distanceToPlayer < MimicAI.AttackRange &&
                 now - _lastAttackAt >= settings.attackCooldown && UnityEngine.Random.value < 0.25f)
             {
                 _lastAttackAt = now;
