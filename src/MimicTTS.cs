@@ -23,7 +23,7 @@ namespace MimicMod
             Frequency = Clamp(frequency, 0f, 1f);
         }
 
-        public System.Collections.Generic.IReadOnlyList<string> GetInstalledVoices()
+        public IReadOnlyList<string> GetInstalledVoices()
         {
             var voices = new List<string>();
             if (!OperatingSystem.IsWindows()) { _log.Warning("Windows SAPI voice enumeration is only available on Windows."); return voices; }
